@@ -69,7 +69,7 @@ public class MineNor : BasePlugin, IPluginConfig<Settings> {
     [ConsoleCommand("css_jalbera", "Link your Steam account to Jalbera")]
     public void OnJalbera(CCSPlayerController? player, CommandInfo cmd) {
         if (player == null || cmd.GetArg(1) != "link") {
-            cmd.ReplyToCommand("Use !minenor");
+            cmd.ReplyToCommand("Use !jalbera link");
             return;
         }
         var steamId = player.SteamID.ToString();
