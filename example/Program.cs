@@ -1,4 +1,4 @@
-// The start: the CS2 server's part, with the stand-ins in stubs/, loading MineNor.
+// The start: a CS2 server, from the stand-ins in stubs/, loading MineNor.
 using CounterStrikeSharp.API;
 using CounterStrikeSharp.API.Core;
 using Jalbera;
@@ -8,7 +8,7 @@ Host.Load(plugin);
 var site = new CommunityApi(plugin.Config.ApiUrl, "example-key");
 Console.WriteLine("MineNor loaded. Lines: join STEAMID NAME, bot NAME, leave NAME, kill ATTACKER VICTIM, say NAME TEXT, vote STEAMID [TIER], wait SECONDS");
 
-// The game thread runs frames continuously, so the site's replies reach players.
+// The game thread runs frames, so the site's replies reach players.
 new Thread(() => {
     while (true) {
         try {

@@ -24,6 +24,8 @@ public class MineNor : BasePlugin, IPluginConfig<Settings> {
 
     private readonly Dictionary<string, Tally> tallies = new();
     private readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(10) };
+    // Granted rewards the site hasn't confirmed
+    private readonly HashSet<string> delivered = new();
 
     private class Tally {
         public int Playtime, Kills, Deaths;
@@ -128,6 +130,8 @@ public class MineNor : BasePlugin, IPluginConfig<Settings> {
         Server.NextFrame(() => {
             var done = new List<string>();
             foreach (var r in rewards) {
+                // Granted already; only its report is sent again
+                if (delivered.Contains(r.id)) { done.Add(r.id); continue; }
                 var player = Humans().FirstOrDefault(p => p.SteamID.ToString() == r.externalId);
                 if (player == null) continue; // It holds until they join, so next minute
                 var cmds = Config.RewardCommands;
@@ -143,8 +147,10 @@ public class MineNor : BasePlugin, IPluginConfig<Settings> {
             }
             // Only rewards whose commands ran are reported back, so those for offline players stay
             // pending.
+            delivered.UnionWith(done);
             if (done.Count > 0)
-                _ = Call(HttpMethod.Post, "/rewards", new { rewardIds = done });
+                _ = Call(HttpMethod.Post, "/rewards", new { rewardIds = done })
+                    .ContinueWith(t => Server.NextFrame(() => { if (t.Result.code == 200) delivered.ExceptWith(done); }));
         });
     }
 

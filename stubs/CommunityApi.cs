@@ -1,4 +1,4 @@
-// Replaces the Jalbera community site's plugin API: a small HTTP server on 127.0.0.1, kept in memory.
+// Replaces the Jalbera site's plugin API: an HTTP server on 127.0.0.1, kept in memory.
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -26,7 +26,7 @@ public class CommunityApi {
         });
     }
 
-    // A vote on the site: a reward pending until the server reports it done.
+    // A vote: a reward pending until the server reports it done.
     public void Vote(string steamId, string? tier = null) {
         lock (this) Pending[Guid.NewGuid().ToString("N")] = (steamId, tier);
     }

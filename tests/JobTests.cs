@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Jalbera.Tests;
 
-// One class, so the tests, sharing the console and the stand-in's server, run one at a time.
+// One class, so tests sharing the console and the server run one at a time.
 public class JobTests {
     private static int port = 38470;
     private readonly StringWriter output = new();
@@ -21,7 +21,7 @@ public class JobTests {
         return Host.Join(1, "Al;i\"ce");
     }
 
-    // Runs frames until the output and the site show the job done.
+    // Runs frames until the output and the site show it done.
     private void Until(Func<string, bool> done) {
         for (var i = 0; i < 500; i++, Thread.Sleep(10)) {
             Host.Tick(0);

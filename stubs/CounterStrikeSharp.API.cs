@@ -9,7 +9,7 @@ using CounterStrikeSharp.API.Modules.Timers;
 
 namespace CounterStrikeSharp.API {
     public static class Server {
-        // From any thread; the task runs on the game thread in the next frame.
+        // From any thread; the task runs on the game thread.
         public static void NextFrame(Action task) => Host.Frames.Enqueue(task);
 
         public static void ExecuteCommand(string command) => Console.WriteLine($"[server] {command}");
@@ -22,12 +22,11 @@ namespace CounterStrikeSharp.API {
     public static class Host {
         internal static readonly ConcurrentQueue<Action> Frames = new();
         internal static readonly List<CCSPlayerController> Players = [];
-        // Added at load, as MineNor's are, so each repeats on the multiples of its interval.
+        // Added at load, so each fires on the multiples of its interval.
         internal static readonly List<(float Interval, Action Callback)> Timers = [];
         private static BasePlugin plugin = null!;
         private static int now;
 
-        // Loads a plug-in, on a server of its own.
         public static void Load(BasePlugin loaded) {
             Players.Clear();
             Timers.Clear();
@@ -42,7 +41,6 @@ namespace CounterStrikeSharp.API {
             plugin.Load(false);
         }
 
-        // Bots have no Steam id.
         public static CCSPlayerController Join(ulong steamId, string name) {
             var player = new CCSPlayerController { SteamID = steamId, PlayerName = name, IsBot = steamId == 0 };
             Players.Add(player);
@@ -54,7 +52,7 @@ namespace CounterStrikeSharp.API {
             Players.Remove(player);
         }
 
-        // Moves the game clock on, firing the timers due, then runs the queued frames.
+        // Moves the clock on, firing the timers due, then runs the queued frames.
         public static void Tick(int seconds) {
             for (var i = 0; i < seconds; i++) {
                 now++;
@@ -63,14 +61,13 @@ namespace CounterStrikeSharp.API {
             while (Frames.TryDequeue(out var task)) task();
         }
 
-        // To the handlers of the event's type.
         public static void Fire(object e) {
             foreach (var m in plugin.GetType().GetMethods())
                 if (m.IsDefined(typeof(GameEventHandlerAttribute)) && m.GetParameters()[0].ParameterType == e.GetType())
                     m.Invoke(plugin, [e, new GameEventInfo()]);
         }
 
-        // A line of a player's chat or console (player null: the server's); "!name" is "css_name".
+        // A chat or console line (player null: the server's); "!name" is "css_name".
         public static void Run(CCSPlayerController? player, string line) {
             if (line.StartsWith('!')) line = "css_" + line[1..];
             var args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
